@@ -38,6 +38,8 @@ namespace lpatcher
                     foreach (Process process in launcherProcess)
                     {
                         process.Kill();
+                        // Kill only starts the termination; wait until the process has exited
+                        process.WaitForExit();
                     }
                     //Wait two seconds before doing anything else
                     Thread.Sleep(2000);
